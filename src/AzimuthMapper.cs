@@ -48,7 +48,7 @@ namespace AzimuthMapper
 
         // Analogue/steering rows: driven by the pedals or steering, not by a
         // recorded wheel control.
-        public static bool IsAxisRow(PadInput p) { return p == PadInput.LX || p == PadInput.LT || p == PadInput.SteerLeft || p == PadInput.SteerRight; }
+        public static bool IsAxisRow(PadInput p) { return p == PadInput.RT || p == PadInput.LT || p == PadInput.SteerLeft || p == PadInput.SteerRight; }
 
         // ---- data pushed in by the window
         private int[][] bindings = Keymap.NewTable(), wheel = Keymap.NewTable();
@@ -386,7 +386,7 @@ namespace AzimuthMapper
                 // Analog rows are defined by the pedal/steering, not a
                 // recorded control: say that plainly instead of a hollow dash.
                 fill = cellHover ? pal.MapHover : pal.Paper; txt = pal.Muted;
-                label = r.Input == PadInput.LX ? "Gas pedal"
+                label = r.Input == PadInput.RT ? "Gas pedal"
                       : r.Input == PadInput.LT ? "Brake pedal"
                       : r.Input == PadInput.SteerLeft ? "Turn left" : "Turn right";
             }
