@@ -117,7 +117,7 @@ public class MapperTests
         s.BrakeAxis = 2; s.BrakeRest = 65535; s.BrakeFull = 0;
         s.ClutchAxis = 3; s.ClutchRest = 65535; s.ClutchFull = 0;
         s.WheelBindings = WheelModels.DefaultBindings(WheelFamily.Xbox);
-        var w = new WheelState { Present = true, X = 65535, Y = 0, Z = 65535, R = 0, Buttons = 1 };
+        var w = new WheelState { Present = true, X = 65535, Y = 0, Z = 65535, R = 0, Buttons = 1, Pov = 0xFFFF };
 
         PadState o = new Mapper().Step(k => false, 0.05f, 0, 0, s, MouseMode.Off, w);
         Assert.Equal(32767, o.LX);
