@@ -222,6 +222,7 @@ namespace AzimuthMapper
                 engine.SetMousePointer(swPointer.Checked);
                 lastPointer = swPointer.Checked;
                 SyncMouseSwitches();
+                if (settings.MouseSteering != engine.MouseSteering) { settings.MouseSteering = engine.MouseSteering; Save(); }
             };
             swCenter = new SwitchRow { Title = "Auto-centre wheel", Note = "Mouse steering drifts back to centre by itself" };
             swCenter.SetQuietly(settings.MouseAutoCenter);

@@ -43,7 +43,7 @@ public class WindowTests : IDisposable
     public void MainWindowOpensWithTheSettingsItFinds()
     {
         Directory.CreateDirectory(Path.Combine(home, "AzimuthMapper"));
-        File.WriteAllText(Ini("AzimuthMapper"), "Keymap=" + Keymaps.NfsModern + "\nTheme=dark\nMouseSensitivity=77\nKey.RT=Up\n");
+        File.WriteAllText(Ini("AzimuthMapper"), "Keymap=" + Keymaps.NfsModern + "\nTheme=dark\nMouseSensitivity=77\nKey.RT=Up\nMouseSteering=1\n");
         using (var form = new MainForm())
         {
             form.Show();
@@ -53,6 +53,10 @@ public class WindowTests : IDisposable
             Settings s = SettingsOf(form);
             Assert.Equal(77, s.MouseSensitivity);
             Assert.Equal(new[] { 0x26, 0 }, s.Bindings[(int)PadInput.RT]);
+
+            // Turning the pointer on turns steering off, and that is saved at once (job 7).
+            Call(typeof(MainForm).GetField("swPointer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form), "OnLeftClick");
+            Assert.Contains("MouseSteering=0", File.ReadAllText(Ini("AzimuthMapper")));
             form.Close();
         }
     }
