@@ -15,7 +15,7 @@ if ! log=$(dotnet build "$root/src/AzimuthMapper.csproj" -nologo -v q 2>&1); the
     exit 1
 fi
 if [ ! -f "$lib" ] || [ "$src" -nt "$lib" ]; then
-    gcc -shared -fPIC -O2 -o "$lib" "$src" -lX11 -lpthread
+    gcc -shared -fPIC -O2 -o "$lib" "$src" -lX11 -lXRes -lpthread
 fi
 cat > "$out/AzimuthMapper.exe.config" <<XML
 <?xml version="1.0" encoding="utf-8"?>

@@ -5,6 +5,12 @@
  * only these functions; every other import stays absent and the program's try/catch covers it.
  *
  * - GetAsyncKeyState: 0x8000 while the key or mouse button is down on the X display.
+ * - GetForegroundWindow: the top-level window (child of the root) that holds the X keyboard focus;
+ *   with PointerRoot focus (Xvfb with no window manager) the top-level window under the pointer.
+ *   GetWindowThreadProcessId: the process of the X client that made the window (X-Resource).
+ *   GetClassNameW, GetWindowTextW: WM_CLASS's class and WM_NAME. GetWindowRect, GetClientRect,
+ *   ClientToScreen, GetCursorPos, SetCursorPos (XWarpPointer); MonitorFromWindow and
+ *   GetMonitorInfoW see one monitor, the screen. Raw input, uxtheme and dwmapi stay absent.
  * - joyGetNumDevs, joyGetDevCapsW, joyGetPosEx: one stand-in wheel (joystick id 0), read from the
  *   text file named by the environment variable AZIMUTH_WHEEL and read again whenever the file
  *   changes, so editing the file while the program runs turns the "wheel". No variable or no file:
@@ -18,9 +24,12 @@
  *     hat=up-right               none, up, up-right, right, down-right, down, down-left, left, up-left
  *     pov=9000                   or the hat as an angle in hundredths of a degree (65535 = centred)
  *
- * Build: gcc -shared -fPIC -o libazimuth_native.so azimuth_native.c -lX11 -lpthread
+ * Build: gcc -shared -fPIC -o libazimuth_native.so azimuth_native.c -lX11 -lXRes -lpthread
  */
+#include <X11/Xatom.h>
 #include <X11/Xlib.h>
+#include <X11/Xutil.h>
+#include <X11/extensions/XRes.h>
 #include <X11/keysym.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -103,21 +112,25 @@ static int KeysymsOf(int vk, KeySym ks[2])
     return 0;
 }
 
+/* Opens this library's own connection to the display, once. Called under the lock. */
+static void Open(void)
+{
+    if (opened) return;
+    opened = 1;
+    dpy = XOpenDisplay(NULL);
+    for (int v = 0; dpy && v < 256; v++)
+    {
+        KeySym ks[2];
+        int n = KeysymsOf(v, ks);
+        for (int i = 0; i < n; i++) codes[v][i] = XKeysymToKeycode(dpy, ks[i]);
+    }
+}
+
 short GetAsyncKeyState(int vk)
 {
     int down = 0;
     pthread_mutex_lock(&lock);
-    if (!opened)
-    {
-        opened = 1;
-        dpy = XOpenDisplay(NULL);
-        for (int v = 0; dpy && v < 256; v++)
-        {
-            KeySym ks[2];
-            int n = KeysymsOf(v, ks);
-            for (int i = 0; i < n; i++) codes[v][i] = XKeysymToKeycode(dpy, ks[i]);
-        }
-    }
+    Open();
     if (dpy && vk > 0 && vk < 256)
     {
         /* The UI and the engine ask for dozens of keys a tick: one look at the display per millisecond. */
@@ -141,6 +154,178 @@ short GetAsyncKeyState(int vk)
     }
     pthread_mutex_unlock(&lock);
     return down ? (short)0x8000 : 0;
+}
+
+/* ---- user32: the foreground window, its owner, names and place, and the pointer ---- */
+
+typedef struct { int32_t left, top, right, bottom; } RECT;
+typedef struct { int32_t x, y; } POINT;
+typedef struct { uint32_t cbSize; RECT rcMonitor, rcWork; uint32_t dwFlags; } MONITORINFO;
+
+uintptr_t GetForegroundWindow(void)
+{
+    Window w = None, root, parent, *kids;
+    int revert, rx, ry, wx, wy;
+    unsigned int n, mask;
+    pthread_mutex_lock(&lock);
+    Open();
+    if (dpy)
+    {
+        Window top = DefaultRootWindow(dpy);
+        XGetInputFocus(dpy, &w, &revert);
+        /* PointerRoot: the keys go to the window under the pointer, so that one is in front. */
+        if (w == PointerRoot) XQueryPointer(dpy, top, &root, &w, &rx, &ry, &wx, &wy, &mask);
+        /* Else climb from the focus window to its top-level window, the child of the root. */
+        else while (w != None && w != top)
+        {
+            if (!XQueryTree(dpy, w, &root, &parent, &kids, &n)) { w = None; break; }
+            if (kids) XFree(kids);
+            if (parent == top) break;
+            w = parent;
+        }
+        if (w == top) w = None;
+    }
+    pthread_mutex_unlock(&lock);
+    return w;
+}
+
+/* The process of the X client that made the window, from the X-Resource extension. */
+unsigned int GetWindowThreadProcessId(uintptr_t hwnd, unsigned int *pid)
+{
+    XResClientIdSpec spec = { hwnd, XRES_CLIENT_ID_PID_MASK };
+    XResClientIdValue *ids = NULL;
+    long n = 0;
+    pid_t found = -1;
+    pthread_mutex_lock(&lock);
+    Open();
+    if (dpy && hwnd && XResQueryClientIds(dpy, 1, &spec, &n, &ids) == Success)
+    {
+        for (long i = 0; i < n && found < 0; i++) found = XResGetClientPid(&ids[i]);
+        XResClientIdsDestroy(n, ids);
+    }
+    pthread_mutex_unlock(&lock);
+    if (found < 0) found = 0;
+    if (pid) *pid = (unsigned int)found;
+    return (unsigned int)found;        /* the thread: a process's first thread has the process's id */
+}
+
+/* Copies the item-th string of a text property as UTF-16, cut to max - 1 units and ended with 0 as
+ * Windows does; returns the units copied. */
+static int TextOf(uintptr_t hwnd, Atom prop, int item, uint16_t *out, int max)
+{
+    XTextProperty tp;
+    char **list = NULL;
+    int count = 0, len = 0;
+    if (max <= 0) return 0;
+    pthread_mutex_lock(&lock);
+    Open();
+    if (dpy && hwnd && XGetTextProperty(dpy, hwnd, &tp, prop))
+    {
+        if (Xutf8TextPropertyToTextList(dpy, &tp, &list, &count) >= Success && item < count)
+            for (const unsigned char *p = (const unsigned char *)list[item]; *p && len < max - 1; )
+            {
+                unsigned int c = *p++;
+                int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
+                c &= more ? 0x7F >> (more + 1) : 0x7F;
+                while (more-- && (*p & 0xC0) == 0x80) c = c << 6 | (*p++ & 0x3F);
+                if (c >= 0x10000)              /* a surrogate pair */
+                {
+                    if (len + 2 > max - 1) break;
+                    out[len++] = (uint16_t)(0xD800 | (c - 0x10000) >> 10);
+                    c = 0xDC00 | (c & 0x3FF);
+                }
+                out[len++] = (uint16_t)c;
+            }
+        if (list) XFreeStringList(list);
+        XFree(tp.value);
+    }
+    pthread_mutex_unlock(&lock);
+    out[len] = 0;
+    return len;
+}
+
+int GetClassNameW(uintptr_t hwnd, uint16_t *name, int max) { return TextOf(hwnd, XA_WM_CLASS, 1, name, max); }
+int GetWindowTextW(uintptr_t hwnd, uint16_t *text, int max) { return TextOf(hwnd, XA_WM_NAME, 0, text, max); }
+
+/* The window's rectangle on the screen, border included, or from 0,0 as its client rectangle. */
+static int RectOf(uintptr_t hwnd, RECT *r, int onScreen)
+{
+    XWindowAttributes a;
+    Window child;
+    int x = 0, y = 0, ok;
+    pthread_mutex_lock(&lock);
+    Open();
+    ok = dpy && hwnd && XGetWindowAttributes(dpy, hwnd, &a)
+        && (!onScreen || XTranslateCoordinates(dpy, hwnd, DefaultRootWindow(dpy), 0, 0, &x, &y, &child));
+    pthread_mutex_unlock(&lock);
+    if (ok)
+    {
+        int b = onScreen ? a.border_width : 0;
+        *r = (RECT){ x - b, y - b, x + a.width + b, y + a.height + b };
+    }
+    return ok;
+}
+
+int GetWindowRect(uintptr_t hwnd, RECT *r) { return RectOf(hwnd, r, 1); }
+int GetClientRect(uintptr_t hwnd, RECT *r) { return RectOf(hwnd, r, 0); }
+
+int ClientToScreen(uintptr_t hwnd, POINT *p)
+{
+    Window child;
+    int ok;
+    pthread_mutex_lock(&lock);
+    Open();
+    ok = dpy && hwnd && XTranslateCoordinates(dpy, hwnd, DefaultRootWindow(dpy), p->x, p->y, &p->x, &p->y, &child);
+    pthread_mutex_unlock(&lock);
+    return ok;
+}
+
+int GetCursorPos(POINT *p)
+{
+    Window root, child;
+    int wx, wy, ok;
+    unsigned int mask;
+    pthread_mutex_lock(&lock);
+    Open();
+    ok = dpy && XQueryPointer(dpy, DefaultRootWindow(dpy), &root, &child, &p->x, &p->y, &wx, &wy, &mask);
+    pthread_mutex_unlock(&lock);
+    return ok;
+}
+
+int SetCursorPos(int x, int y)
+{
+    int ok;
+    pthread_mutex_lock(&lock);
+    Open();
+    ok = dpy != NULL;
+    if (ok)
+    {
+        XWarpPointer(dpy, None, DefaultRootWindow(dpy), 0, 0, 0, 0, x, y);
+        XFlush(dpy);
+    }
+    pthread_mutex_unlock(&lock);
+    return ok;
+}
+
+/* One monitor, handle 1: the whole screen. */
+uintptr_t MonitorFromWindow(uintptr_t hwnd, unsigned int flags)
+{
+    return 1;
+}
+
+int GetMonitorInfoW(uintptr_t monitor, MONITORINFO *mi)
+{
+    int ok;
+    pthread_mutex_lock(&lock);
+    Open();
+    ok = dpy && monitor == 1 && mi->cbSize >= sizeof *mi;
+    if (ok)
+    {
+        mi->rcMonitor = mi->rcWork = (RECT){ 0, 0, DisplayWidth(dpy, DefaultScreen(dpy)), DisplayHeight(dpy, DefaultScreen(dpy)) };
+        mi->dwFlags = 1;                   /* MONITORINFOF_PRIMARY */
+    }
+    pthread_mutex_unlock(&lock);
+    return ok;
 }
 
 /* ---- winmm: the joystick functions ---- */
