@@ -1,7 +1,7 @@
 using AzimuthMapper;
 using Xunit;
 
-// Keymaps, shortcuts and keys (jobs 3 and 6).
+// Keymaps, shortcuts and keys.
 public class KeymapTests
 {
     const int F6 = 0x75, F7 = 0x76, F8 = 0x77, Space = 0x20, Enter = 0x0D, W = 0x57, S = 0x53;

@@ -2,7 +2,7 @@ using System.Linq;
 using AzimuthMapper;
 using Xunit;
 
-// Mapper.Step: held keys, mouse and wheel in, one controller report out (jobs 2, 4, 10).
+// Mapper.Step: held keys, mouse and wheel in, one controller report out.
 public class MapperTests
 {
     const int W = 0x57, A = 0x41, S = 0x53, D = 0x44, E = 0x45, Space = 0x20, LeftClick = 0x01, RightClick = 0x02;

@@ -1,7 +1,7 @@
 using AzimuthMapper;
 using Xunit;
 
-// settings.ini: Dial it in, theme and wheel values (jobs 7 and 8).
+// settings.ini: Dial it in, theme and wheel values.
 public class SettingsTests
 {
     [Fact]

@@ -2,7 +2,7 @@ using System.Text;
 using AzimuthMapper;
 using Xunit;
 
-// The wheel: setup, driving values and its buttons (jobs 9, 10 and 11).
+// The wheel: setup, driving values and its buttons.
 public class WheelTests
 {
     static readonly WheelDevice G920 = new WheelDevice { Vid = 0x046D, Pid = 0xC262, Name = "G920 USB" };

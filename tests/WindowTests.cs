@@ -8,7 +8,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// The window and the virtual controller, as Program.Main joins them (jobs 1, 5 and 12).
+// The window and the virtual controller, as Program.Main joins them.
 // Needs a display: run under xvfb-run.
 public class WindowTests : IDisposable
 {
@@ -54,7 +54,7 @@ public class WindowTests : IDisposable
             Assert.Equal(77, s.MouseSensitivity);
             Assert.Equal(new[] { 0x26, 0 }, s.Bindings[(int)PadInput.RT]);
 
-            // Turning the pointer on turns steering off, and that is saved at once (job 7).
+            // Turning the pointer on turns steering off, and that is saved at once.
             Call(typeof(MainForm).GetField("swPointer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form), "OnLeftClick");
             Assert.Contains("MouseSteering=0", File.ReadAllText(Ini("AzimuthMapper")));
             form.Close();
