@@ -32,7 +32,7 @@ namespace AzimuthMapper
         private Palette dotsFor;
         private float dotsScale;
 
-        private float k = 1f;
+        private float scale = 1f;
 
         public ControllerView(Image artwork)
         {
@@ -252,7 +252,7 @@ namespace AzimuthMapper
 
         // ---------- geometry: the artwork space <-> the window ------------------------
 
-        private void Layout()
+        private void LayoutArt()
         {
             const float artW = ArtW, artH = ArtH;
             float pad = Ui.F(StickTravel);       // head-room for a stick pushed to its wall
@@ -260,20 +260,20 @@ namespace AzimuthMapper
 
             float fitW = Width - 2f * Ui.F(66);
             float fitH = Height - pad - below;
-            k = Math.Max(0.05f, Math.Min(fitW / artW, fitH / artH));
-            float w = artW * k, h = artH * k;
+            scale = Math.Max(0.05f, Math.Min(fitW / artW, fitH / artH));
+            float w = artW * scale, h = artH * scale;
             img = new RectangleF((Width - w) / 2f, pad + (fitH - h) / 2f, w, h);
 
             // the LT/RT meters sit clear of the pad
             float mw = Ui.F(16), mh = Math.Max(Ui.F(60), h * 0.40f);
-            ltMeter = new RectangleF(img.X + 70f * k - mw - Ui.F(26), img.Y + Ui.F(8), mw, mh);
-            rtMeter = new RectangleF(img.Right - 70f * k + Ui.F(26), img.Y + Ui.F(8), mw, mh);
+            ltMeter = new RectangleF(img.X + 70f * scale - mw - Ui.F(26), img.Y + Ui.F(8), mw, mh);
+            rtMeter = new RectangleF(img.Right - 70f * scale + Ui.F(26), img.Y + Ui.F(8), mw, mh);
             ltMeter.X = Math.Max(Ui.F(12), Math.Min(ltMeter.X, img.X - mw - Ui.F(10)));
             rtMeter.X = Math.Min(Width - Ui.F(34) - mw, Math.Max(rtMeter.X, img.Right + Ui.F(10)));
         }
 
-        private PointF P(PointF a) { return new PointF(img.X + a.X * k, img.Y + a.Y * k); }
-        private float R(float r) { return r * k; }
+        private PointF P(PointF a) { return new PointF(img.X + a.X * scale, img.Y + a.Y * scale); }
+        private float R(float r) { return r * scale; }
 
         private static RectangleF Circle(PointF c, float r) { return new RectangleF(c.X - r, c.Y - r, r * 2f, r * 2f); }
 
@@ -291,7 +291,7 @@ namespace AzimuthMapper
                 case PadPart.DLeft: x = DpadC.X - len; y = DpadC.Y - hw; w = len - hw + 2f; h = hw * 2f; break;
                 default: x = DpadC.X + hw - 2f; y = DpadC.Y - hw; w = len - hw + 2f; h = hw * 2f; break;
             }
-            return new RectangleF(img.X + x * k, img.Y + y * k, w * k, h * k);
+            return new RectangleF(img.X + x * scale, img.Y + y * scale, w * scale, h * scale);
         }
 
         private PointF[] Poly(PointF[] src)
@@ -327,7 +327,7 @@ namespace AzimuthMapper
         protected override void Draw(Graphics g)
         {
             var p = Theme.P;
-            Layout();
+            LayoutArt();
 
             using (var bg = new LinearGradientBrush(ClientRectangle, p.StageA, p.StageB, 65f))
                 g.FillRectangle(bg, ClientRectangle);

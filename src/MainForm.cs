@@ -316,7 +316,7 @@ namespace AzimuthMapper
 
         private void DoLayout()
         {
-            int P(float cx) => Ui.Px(cx);
+            int P(float logical) => Ui.Px(logical);
 
             // Masthead: tools along y 26-75, ending at x 1176.
             masthead.Bounds = new Rectangle(0, 0, P(LW), P(102f));
@@ -1251,12 +1251,12 @@ namespace AzimuthMapper
 
         private void Tick()
         {
-            PadState stage = engine.Preview;
-            this.stage.Display(stage, engine.MousePointer ? MouseMode.Pointer
+            PadState state = engine.Preview;
+            stage.Display(state, engine.MousePointer ? MouseMode.Pointer
                                      : engine.MouseSteering ? MouseMode.Steering : MouseMode.Off);
 
             bool live = pad != null && !engine.PadLost;
-            string active = ActiveInputs(stage);
+            string active = ActiveInputs(state);
             string stateText;
             Color stateDot;
             if (active != null) { stateText = active; stateDot = engine.Sending ? Theme.Light.Green : Theme.P.Yellow; }
@@ -1310,7 +1310,7 @@ namespace AzimuthMapper
                            WheelMath.Brake(wheel, settings), WheelMath.Clutch(wheel, settings), settings.ClutchAxis >= 0);
             UpdateWheelStatus(false);
             list.ClearHoverIfOutside();
-            this.stage.ClearHoverIfOutside();
+            stage.ClearHoverIfOutside();
             RefreshStatus(false);
             PollCapture();
         }

@@ -234,8 +234,8 @@ namespace AzimuthMapper {
             bool mouseSteering = mode == MouseMode.Steering;
             bool pointer = mode == MouseMode.Pointer;
 
-            bool Held(PadInput dd) {
-                var codes = s.Bindings[(int)dd];
+            bool Held(PadInput input) {
+                var codes = s.Bindings[(int)input];
                 for (int i = 0; i < codes.Length; i++) {
                     int kc = codes[i];
                     if (kc == 0) continue;
@@ -243,7 +243,7 @@ namespace AzimuthMapper {
                     if (isDown(kc)) return true;
                 }
                 if (useWheel) {
-                    var wcodes = s.WheelBindings[(int)dd];
+                    var wcodes = s.WheelBindings[(int)input];
                     for (int i = 0; i < wcodes.Length; i++)
                         if (wheel.IsDown(wcodes[i])) return true;
                 }

@@ -10,7 +10,7 @@ namespace AzimuthMapper
     internal sealed class Masthead : Surface
     {
         public Image Logo;
-        public const float Height0 = 102f;
+        public const float LogicalHeight = 102f;
 
         protected override void Draw(Graphics g)
         {
@@ -26,12 +26,12 @@ namespace AzimuthMapper
             GraphicsState st = g.Save();
             g.TranslateTransform(left + box / 2f, top + box / 2f);
             g.RotateTransform(-2f);
-            var box0 = new RectangleF(-box / 2f, -box / 2f, box, box);
+            var logoBox = new RectangleF(-box / 2f, -box / 2f, box, box);
             float off = Ui.F(4f);
-            using (var shadow = new SolidBrush(P.Ink)) g.FillRectangle(shadow, box0.X + off, box0.Y + off, box0.Width, box0.Height);
-            if (Logo != null) g.DrawImage(Logo, box0);
-            else using (var b = new SolidBrush(P.Red)) g.FillRectangle(b, box0);
-            using (var frame = new Pen(P.Ink, Math.Max(2f, Ui.F(3f)))) g.DrawRectangle(frame, box0.X, box0.Y, box0.Width, box0.Height);
+            using (var shadow = new SolidBrush(P.Ink)) g.FillRectangle(shadow, logoBox.X + off, logoBox.Y + off, logoBox.Width, logoBox.Height);
+            if (Logo != null) g.DrawImage(Logo, logoBox);
+            else using (var b = new SolidBrush(P.Red)) g.FillRectangle(b, logoBox);
+            using (var frame = new Pen(P.Ink, Math.Max(2f, Ui.F(3f)))) g.DrawRectangle(frame, logoBox.X, logoBox.Y, logoBox.Width, logoBox.Height);
             g.Restore(st);
 
             float x = left + box + Ui.F(17f);
