@@ -391,21 +391,21 @@ namespace AzimuthMapper
         private void DrawOverlays(Graphics g)
         {
             var p = Theme.P;
-            DrawBumper(g, BumperL, Pressed(0x0100), Outlined(PadPart.LB));
-            DrawBumper(g, BumperR, Pressed(0x0200), Outlined(PadPart.RB));
-            DrawStick(g, StickL, state.LX, state.LY, Pressed(0x0040), Outlined(PadPart.LS));
-            DrawStick(g, StickR, state.RX, state.RY, Pressed(0x0080), Outlined(PadPart.RS));
-            DrawArm(g, PadPart.DUp, Pressed(0x0001));
-            DrawArm(g, PadPart.DDown, Pressed(0x0002));
-            DrawArm(g, PadPart.DLeft, Pressed(0x0004));
-            DrawArm(g, PadPart.DRight, Pressed(0x0008));
-            DrawRound(g, ViewC, SmallR, Pressed(0x0020), Outlined(PadPart.View));
-            DrawRound(g, MenuC, SmallR, Pressed(0x0010), Outlined(PadPart.Menu));
-            DrawRound(g, GuideC, GuideR, Pressed(0x0400), Outlined(PadPart.Guide));
-            DrawFace(g, FaceA, p.FaceA, "A", Pressed(0x1000), Outlined(PadPart.A));
-            DrawFace(g, FaceB, p.FaceB, "B", Pressed(0x2000), Outlined(PadPart.B));
-            DrawFace(g, FaceX, p.FaceX, "X", Pressed(0x4000), Outlined(PadPart.X));
-            DrawFace(g, FaceY, p.FaceY, "Y", Pressed(0x8000), Outlined(PadPart.Y));
+            DrawBumper(g, BumperL, Pressed(Inputs.BtnLB), Outlined(PadPart.LB));
+            DrawBumper(g, BumperR, Pressed(Inputs.BtnRB), Outlined(PadPart.RB));
+            DrawStick(g, StickL, state.LX, state.LY, Pressed(Inputs.BtnLS), Outlined(PadPart.LS));
+            DrawStick(g, StickR, state.RX, state.RY, Pressed(Inputs.BtnRS), Outlined(PadPart.RS));
+            DrawArm(g, PadPart.DUp, Pressed(Inputs.BtnDUp));
+            DrawArm(g, PadPart.DDown, Pressed(Inputs.BtnDDown));
+            DrawArm(g, PadPart.DLeft, Pressed(Inputs.BtnDLeft));
+            DrawArm(g, PadPart.DRight, Pressed(Inputs.BtnDRight));
+            DrawRound(g, ViewC, SmallR, Pressed(Inputs.BtnView), Outlined(PadPart.View));
+            DrawRound(g, MenuC, SmallR, Pressed(Inputs.BtnMenu), Outlined(PadPart.Menu));
+            DrawRound(g, GuideC, GuideR, Pressed(Inputs.BtnGuide), Outlined(PadPart.Guide));
+            DrawFace(g, FaceA, p.FaceA, "A", Pressed(Inputs.BtnA), Outlined(PadPart.A));
+            DrawFace(g, FaceB, p.FaceB, "B", Pressed(Inputs.BtnB), Outlined(PadPart.B));
+            DrawFace(g, FaceX, p.FaceX, "X", Pressed(Inputs.BtnX), Outlined(PadPart.X));
+            DrawFace(g, FaceY, p.FaceY, "Y", Pressed(Inputs.BtnY), Outlined(PadPart.Y));
         }
 
         private void Glow(Graphics g, GraphicsPath path, Color c, float width)

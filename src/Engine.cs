@@ -15,8 +15,6 @@ namespace AzimuthMapper {
         const int PointerToggleKey = 0x75;         // F6
         const int MouseToggleKey = 0x76;           // F7
         const int EnableToggleKey = 0x77;          // F8
-        const int WheelUpCode = 0x1001;
-        const int WheelDownCode = 0x1002;
 
         Thread thread;
         volatile bool running;
@@ -88,8 +86,8 @@ namespace AzimuthMapper {
         }
 
         bool IsDown(int code) {
-            if (code == WheelUpCode) return clock.ElapsedTicks < Interlocked.Read(ref wheelUpUntil);
-            if (code == WheelDownCode) return clock.ElapsedTicks < Interlocked.Read(ref wheelDownUntil);
+            if (code == KeyNames.WheelUp) return clock.ElapsedTicks < Interlocked.Read(ref wheelUpUntil);
+            if (code == KeyNames.WheelDown) return clock.ElapsedTicks < Interlocked.Read(ref wheelDownUntil);
             return Native.KeyDown(code);
         }
 

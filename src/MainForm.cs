@@ -14,9 +14,6 @@ namespace AzimuthMapper
         private const float LW = 1200, LH = 840;
 
         private const int WM_MOUSEWHEEL = 0x020A;
-        private const int WM_INPUT = 0x00FF;
-        private const int WheelUpCode = 4097;
-        private const int WheelDownCode = 4098;
 
         private readonly string settingsDir;
         private readonly string settingsPath;
@@ -319,7 +316,7 @@ namespace AzimuthMapper
             int P(float logical) => Ui.Px(logical);
 
             // Masthead: tools along y 26-75, ending at x 1176.
-            masthead.Bounds = new Rectangle(0, 0, P(LW), P(102f));
+            masthead.Bounds = new Rectangle(0, 0, P(LW), P(Masthead.LogicalHeight));
             int toolsY = P(26), toolsH = P(49), gap = P(9);
             int x = P(1176);
             void Place(Control c, float w) { x -= P(w); c.Bounds = new Rectangle(x, toolsY, P(w), toolsH); x -= gap; }
@@ -329,7 +326,7 @@ namespace AzimuthMapper
             Place(themeBtn, 116f);
             Place(picker, 300f);
 
-            nav.Bounds = new Rectangle(0, P(102f), P(LW), P(39f));
+            nav.Bounds = new Rectangle(0, P(Masthead.LogicalHeight), P(LW), P(39f));
 
             // Page → Card geometry (design constants, not widget margins).
             float secTop = 157f;
@@ -375,7 +372,7 @@ namespace AzimuthMapper
 
             // --- card 02, wheel tab: tabs in the header; status row + 2 switches + meters | 3 sliders ---
             int tabsW = P(212f), tabsH = P(26f);
-            int headerH = P(46f) - secSettings.B;
+            int headerH = P(Section.HeadH) - secSettings.B;
             settingsTabs.Bounds = new Rectangle(secSettings.Width - P(14f) - tabsW, (headerH - tabsH) / 2 + P(1f), tabsW, tabsH);
             sy = zoneDial.Y + P(4f);
             foreach (Control row in new Control[] { wheelRow, swWheel, swClutch })
@@ -816,7 +813,7 @@ namespace AzimuthMapper
                 // Mouse buttons: a left/right click that ended outside the listening box just
                 // cancels (so opening a menu etc. doesn't get swallowed). A click on the box
                 // binds it, and the button-up that follows is ignored so it can't cancel.
-                if (vk == 1 || vk == 2 || vk == 4 || vk == 5 || vk == 6)
+                if (vk == Keymaps.LClick || vk == Keymaps.RClick || vk == 4 || vk == 5 || vk == 6)
                 {
                     if (!list.CellScreenRect(capInput.Value, capSlot).Contains(Cursor.Position))
                     {
@@ -824,7 +821,7 @@ namespace AzimuthMapper
                         SetMessage(DefaultMessage());
                         return;
                     }
-                    if (vk == 1 || vk == 2)
+                    if (vk == Keymaps.LClick || vk == Keymaps.RClick)
                     {
                         ignoreClickInput = capInput;
                         ignoreClickSlot = capSlot;
@@ -833,7 +830,7 @@ namespace AzimuthMapper
                 if (capSlot == 2)
                 {
                     // the wheel column takes wheel buttons only; Esc cancels
-                    if (vk == 27)
+                    if (vk == Keymaps.Esc)
                     {
                         EndCapture();
                         SetMessage(DefaultMessage());
@@ -874,7 +871,7 @@ namespace AzimuthMapper
         private void AssignWheel(PadInput input, int code)
         {
             string moved = null;
-            for (int i = 0; i < 25; i++)
+            for (int i = 0; i < Inputs.Count; i++)
             {
                 if (i == (int)input) continue;
                 int[] other = settings.WheelBindings[i];
@@ -1022,8 +1019,8 @@ namespace AzimuthMapper
         private void Assign(PadInput input, int slot, int code)
         {
             string moved = null;
-            for (int i = 0; i < 25; i++)
-                for (int s = 0; s < 2; s++)
+            for (int i = 0; i < Inputs.Count; i++)
+                for (int s = 0; s < Inputs.Slots; s++)
                     if (i != (int)input || s != slot)
                         if (settings.Bindings[i][s] == code)
                         {
@@ -1084,9 +1081,9 @@ namespace AzimuthMapper
             switch (code)
             {
                 case 0: return "—";
-                case 1: return "LMB"; case 2: return "RMB"; case 4: return "MMB";
-                case 37: return "LEFT"; case 38: return "UP"; case 39: return "RIGHT"; case 40: return "DOWN";
-                case 160: return "L-SHIFT"; case 162: return "L-CTRL";
+                case Keymaps.LClick: return "LMB"; case Keymaps.RClick: return "RMB"; case 4: return "MMB";
+                case Keymaps.Left: return "LEFT"; case Keymaps.Up: return "UP"; case Keymaps.Right: return "RIGHT"; case Keymaps.Down: return "DOWN";
+                case Keymaps.LShift: return "L-SHIFT"; case Keymaps.LCtrl: return "L-CTRL";
                 default: return KeyNames.Label(code).ToUpperInvariant();
             }
         }
@@ -1097,9 +1094,9 @@ namespace AzimuthMapper
             int[][] b = settings.Bindings;
             caption.Legend = new List<KeyValuePair<string[], string>>
             {
-                new KeyValuePair<string[], string>(new[] { ShortKey(b[0][0]) }, "ACCELERATE"),
-                new KeyValuePair<string[], string>(new[] { ShortKey(b[1][0]) }, "BRAKE"),
-                new KeyValuePair<string[], string>(new[] { ShortKey(b[2][0]), ShortKey(b[3][0]) }, "STEER"),
+                new KeyValuePair<string[], string>(new[] { ShortKey(b[(int)PadInput.RT][0]) }, "ACCELERATE"),
+                new KeyValuePair<string[], string>(new[] { ShortKey(b[(int)PadInput.LT][0]) }, "BRAKE"),
+                new KeyValuePair<string[], string>(new[] { ShortKey(b[(int)PadInput.SteerLeft][0]), ShortKey(b[(int)PadInput.SteerRight][0]) }, "STEER"),
             };
             caption.Invalidate();
         }
@@ -1373,7 +1370,7 @@ namespace AzimuthMapper
 
         protected override void WndProc(ref Message m)
         {
-            if (m.Msg == WM_INPUT && Native.ReadRawMouse(m.LParam, out int dx, out int dy, out int wheel))
+            if (m.Msg == Native.WM_INPUT && Native.ReadRawMouse(m.LParam, out int dx, out int dy, out int wheel))
             {
                 if (engine != null) engine.AddMouseMove(dx, dy);
                 if (wheel != 0)
@@ -1384,7 +1381,7 @@ namespace AzimuthMapper
                         PadInput input = capInput.Value;
                         int slot = capSlot;
                         EndCapture();
-                        Assign(input, slot, wheel > 0 ? WheelUpCode : WheelDownCode);
+                        Assign(input, slot, wheel > 0 ? KeyNames.WheelUp : KeyNames.WheelDown);
                     }
                 }
             }

@@ -201,9 +201,6 @@ namespace AzimuthMapper {
     /// in isolation. Call Step() once per tick with the current key snapshot.
     /// </summary>
     public sealed class Mapper {
-        const int LeftMouse = 1, RightMouse = 2;
-        const ushort ButtonLB = 0x0100, ButtonA = 0x1000, ButtonB = 0x2000;
-
         float steerKeys;      // -1..1, after ramping
         float lt, rt;         // 0..1, after ramping
         float mouseSteer;     // -1..1
@@ -239,7 +236,7 @@ namespace AzimuthMapper {
                 for (int i = 0; i < codes.Length; i++) {
                     int kc = codes[i];
                     if (kc == 0) continue;
-                    if (pointer && (kc == LeftMouse || kc == RightMouse)) continue;
+                    if (pointer && (kc == Keymaps.LClick || kc == Keymaps.RClick)) continue;
                     if (isDown(kc)) return true;
                 }
                 if (useWheel) {
@@ -261,8 +258,8 @@ namespace AzimuthMapper {
                 if (b != 0 && Held(inp.Input)) o.Buttons |= b;
             }
             if (pointer) {
-                if (isDown(LeftMouse)) o.Buttons |= ButtonA;
-                if (isDown(RightMouse)) o.Buttons |= ButtonB;
+                if (isDown(Keymaps.LClick)) o.Buttons |= Inputs.BtnA;
+                if (isDown(Keymaps.RClick)) o.Buttons |= Inputs.BtnB;
             }
 
             // ---- steering, keys ----
@@ -345,7 +342,7 @@ namespace AzimuthMapper {
                 lt2 = Math.Max(lt2, WheelMath.Brake(wheel, s));
                 // The clutch: whatever the pedal's travel, past the halfway mark reads as pressed.
                 if (s.ClutchToLB && s.ClutchAxis >= 0 && WheelMath.Clutch(wheel, s) > 0.5f)
-                    o.Buttons |= ButtonLB;
+                    o.Buttons |= Inputs.BtnLB;
             }
             o.LT = ToTrigger(lt2);
             o.RT = ToTrigger(rt2);
