@@ -254,14 +254,13 @@ namespace AzimuthMapper
 
         private void LayoutArt()
         {
-            const float artW = ArtW, artH = ArtH;
             float pad = Ui.F(StickTravel);       // head-room for a stick pushed to its wall
             float below = Ui.F(40);              // the STEER strip
 
             float fitW = Width - 2f * Ui.F(66);
             float fitH = Height - pad - below;
-            scale = Math.Max(0.05f, Math.Min(fitW / artW, fitH / artH));
-            float w = artW * scale, h = artH * scale;
+            scale = Math.Max(0.05f, Math.Min(fitW / ArtW, fitH / ArtH));
+            float w = ArtW * scale, h = ArtH * scale;
             img = new RectangleF((Width - w) / 2f, pad + (fitH - h) / 2f, w, h);
 
             // the LT/RT meters sit clear of the pad
@@ -607,7 +606,7 @@ namespace AzimuthMapper
             }
             Ui.Fill(g, new RectangleF(mid - Ui.F(1), bar.Y - Ui.F(4), Ui.F(2), bar.Height + Ui.F(8)), p.Ink);
 
-            string readout = Math.Abs(v) < 0.005f ? "CENTRE" : Math.Round((double)(Math.Abs(v) * 100f)).ToString() + "% " + (v < 0f ? "L" : "R");
+            string readout = Math.Abs(v) < 0.005f ? "CENTRE" : Math.Round(Math.Abs(v) * 100f).ToString() + "% " + (v < 0f ? "L" : "R");
             Ui.Tracked(g, readout, font, Math.Abs(v) < 0.005f ? p.Muted : p.Red, bar.Right + Ui.F(10), bar.Y + bar.Height / 2f, Ui.F(1), false);
         }
 

@@ -520,15 +520,14 @@ namespace AzimuthMapper
             menu.Items.Add(MenuHeader("TEMPLATES"));
             foreach (Keymap km in Keymaps.BuiltIn)
             {
-                Keymap k = km;
-                var item = new ToolStripMenuItem(k.Name)
+                var item = new ToolStripMenuItem(km.Name)
                 {
                     ForeColor = p.Ink,
-                    ToolTipText = k.Description,
+                    ToolTipText = km.Description,
                     Padding = new Padding(0, Ui.Px(3f), 0, Ui.Px(3f))
                 };
-                item.Checked = activeKeymap != null && activeKeymap.BuiltIn && activeKeymap.Name == k.Name;
-                item.Click += (s, e) => LoadKeymap(k, null);
+                item.Checked = activeKeymap != null && activeKeymap.BuiltIn && activeKeymap.Name == km.Name;
+                item.Click += (s, e) => LoadKeymap(km, null);
                 menu.Items.Add(item);
             }
             menu.Items.Add(new ToolStripSeparator());
@@ -537,10 +536,9 @@ namespace AzimuthMapper
             if (users.Count == 0) menu.Items.Add(MenuHeader("Nothing saved yet — use “Save as”", note: true));
             foreach (UserKeymap u in users)
             {
-                UserKeymap uk = u;
-                var item = new ToolStripMenuItem(uk.Map.Name) { ForeColor = p.Ink, Padding = new Padding(0, Ui.Px(3f), 0, Ui.Px(3f)) };
-                item.Checked = activeKeymap != null && !activeKeymap.BuiltIn && string.Equals(activeKeymap.Name, uk.Map.Name, StringComparison.OrdinalIgnoreCase);
-                item.Click += (s, e) => LoadKeymap(uk.Map, uk.File);
+                var item = new ToolStripMenuItem(u.Map.Name) { ForeColor = p.Ink, Padding = new Padding(0, Ui.Px(3f), 0, Ui.Px(3f)) };
+                item.Checked = activeKeymap != null && !activeKeymap.BuiltIn && string.Equals(activeKeymap.Name, u.Map.Name, StringComparison.OrdinalIgnoreCase);
+                item.Click += (s, e) => LoadKeymap(u.Map, u.File);
                 menu.Items.Add(item);
             }
             menu.Items.Add(new ToolStripSeparator());

@@ -256,8 +256,7 @@ namespace AzimuthMapper
         {
             if (name == null) return "";
             var sb = new System.Text.StringBuilder();
-            string trimmed = name.Trim();
-            foreach (char c in trimmed)
+            foreach (char c in name.Trim())
                 if (!char.IsControl(c)) sb.Append(c);
             string result = sb.ToString().Trim();
             if (result.Length > 40) result = result.Substring(0, 40).Trim();
