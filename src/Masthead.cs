@@ -315,7 +315,7 @@ namespace AzimuthMapper
             Font f = Fonts.Get(Face.BodyHeavy, 9.5f);
             float x = Ui.F(22f);
             x += Ui.Tracked(g, "AZIMUTH MAPPER", f, P.Ink, x, cy, Ui.F(0.4f));
-            Ui.Tracked(g, "  /  V1.3  “" + "Full Lock".ToUpperInvariant() + "”", f, P.Muted, x, cy, Ui.F(0.4f));
+            Ui.Tracked(g, "  /  V1.3  “FULL LOCK”", f, P.Muted, x, cy, Ui.F(0.4f));
 
             string mid = "UNOFFICIAL COMPANION APP FOR AZIMUTH";
             float midW = Ui.Tracked(g, mid, f, P.Muted, 0, 0, Ui.F(0.4f), true);
