@@ -319,6 +319,7 @@ namespace AzimuthMapper
                 using (var b = new SolidBrush(Theme.P.Dot)) g.FillEllipse(b, 1f, 1f, d, d);
             }
             dots = new TextureBrush(bmp, WrapMode.Tile);
+            bmp.Dispose();
             dotsFor = Theme.P;
             dotsScale = Ui.S;
         }

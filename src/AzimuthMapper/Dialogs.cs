@@ -321,6 +321,7 @@ namespace AzimuthMapper
                 g.SetClip(viewport);
                 RowsHeight(g, inner, false, rowsY - rowsScroll);
                 g.Clip = saved;
+                saved.Dispose();
 
                 if (rowsH > rowsViewH)
                 {
